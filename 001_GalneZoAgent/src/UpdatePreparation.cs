@@ -10,6 +10,31 @@ namespace GalneZo.Agent;
 public static class UpdatePreparation
 {
     /// <summary>
+    /// Run by the installer before it replaces the files under root: stops the service, closes the
+    /// desktop clients, and checks that no process still holds an installed file.
+    /// </summary>
+    public static void Run(string root)
+    {
+        try {
+            ServiceIdentity.StopInstalled(root);
+            CloseClients(root);
+            // TrustedInstaller holds rules on Program Files that its subfolders inherit.
+            var trustedInstaller = new SecurityIdentifier(
+                "S-1-5-80-956008885-3418522649-1831038044-1853292631-2271478464");
+            foreach (var file in Files(root, trustedInstaller)) {
+                try {
+                    File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+                } catch (IOException) {
+                    throw new ClientFailure("update_files_busy");
+                }
+            }
+        } catch (Exception failure) {
+            CiDiagnostics.Record("prepare_update", failure);
+            throw;
+        }
+    }
+
+    /// <summary>
     /// Only own-process services with a non-zero pid in states 4 to 7 count.
     /// </summary>
     public static bool CanCaptureServiceProcess(uint type, uint state, uint pid)

@@ -141,6 +141,26 @@ public sealed class UserProxySession : IAsyncDisposable {
 
     UserProxySession(ProtectedStore store) {
         this.store = store;
+        // HandleInheritability.None keeps the already-connected proxy helper from
+        // inheriting and pinning this single client endpoint through Agent restart.
+        pipe = NamedPipeServerStreamAcl.Create(
+            UserProxyHelper.PipeName,
+            PipeDirection.InOut,
+            1,
+            PipeTransmissionMode.Byte,
+            PipeOptions.Asynchronous | PipeOptions.FirstPipeInstance,
+            8192,
+            65536,
+            Security(),
+            HandleInheritability.None,
+            0
+        );
+    }
+
+    /// <summary>
+    /// The security of the agent's pipe servers, this one and the service's control pipe.
+    /// </summary>
+    internal static PipeSecurity Security() {
         var security = new PipeSecurity();
         // The deny entry keeps network logons off the pipe, and the allow entries limit it to the
         // system account and the store owner.
@@ -171,20 +191,7 @@ public sealed class UserProxySession : IAsyncDisposable {
                 AccessControlType.Allow
             )
         );
-        // HandleInheritability.None keeps the already-connected proxy helper from
-        // inheriting and pinning this single client endpoint through Agent restart.
-        pipe = NamedPipeServerStreamAcl.Create(
-            UserProxyHelper.PipeName,
-            PipeDirection.InOut,
-            1,
-            PipeTransmissionMode.Byte,
-            PipeOptions.Asynchronous | PipeOptions.FirstPipeInstance,
-            8192,
-            65536,
-            security,
-            HandleInheritability.None,
-            0
-        );
+        return security;
     }
 
     async Task Attach(int session, CancellationToken cancel) {
@@ -296,7 +303,7 @@ public sealed class UserProxySession : IAsyncDisposable {
     public static async Task Recover(
         ProtectedStore store,
         int session,
-        CancellationToken cancel
+        CancellationToken cancel = default
     ) {
         var lease = store.Read()["proxy_lease"]?.AsObject();
         if (lease == null) return;

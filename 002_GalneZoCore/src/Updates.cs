@@ -42,6 +42,27 @@ public static partial class Updates {
     }
 
     /// <summary>
+    /// No release node means none is offered; a release that is not newer than this build also
+    /// returns null, and a malformed one is refused.
+    /// </summary>
+    public static JsonObject? Release(JsonNode? value) {
+        if (value is null) {
+            return null;
+        }
+
+        if (value is not JsonObject release ||
+            release["version"] is not JsonValue version || !version.TryGetValue(out string? name) ||
+            !VersionPattern().IsMatch(name) ||
+            release["build"] is not JsonValue build || !build.TryGetValue(out int number) ||
+            release["sha256"] is not JsonValue hash || !hash.TryGetValue(out string? sha256) ||
+            !HashPattern().IsMatch(sha256)) {
+            throw new ClientFailure("invalid_response");
+        }
+
+        return number > Build ? new JsonObject { ["version"] = name, ["build"] = number, ["sha256"] = sha256 } : null;
+    }
+
+    /// <summary>
     /// The length cap is checked before the regex runs.
     /// </summary>
     public static bool NoticeId(string value) =>
