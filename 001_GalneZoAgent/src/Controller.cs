@@ -91,7 +91,9 @@ public sealed partial class Controller
         // Disconnect and logout cancel the running connection before queuing on the command gate,
         // so a long connection wait cannot hold them back.
         var mutating = command is "disconnect" or "logout";
-        if (mutating) connection?.Cancel();
+        // A connect under the gate may have just disposed the source read here; Stop then cancels
+        // the new one.
+        if (mutating) try { connection?.Cancel(); } catch (ObjectDisposedException) { }
         await commands.WaitAsync(cancel);
         try
         {

@@ -17,8 +17,8 @@ public sealed record ProxySettings(uint Flags, string Server, string Bypass, str
        || value != Local(port)) throw new ClientFailure("proxy_restore_failed");
   }
   public static ProxySettings Read(JsonNode? node) {
-    // Exactly four properties are required, so extra or missing keys are rejected.
-    if (node is not JsonObject value || value.Count != 4) throw new ClientFailure("proxy_settings_unavailable");
+    // Exactly these four properties are required, so extra, missing or misnamed keys are rejected.
+    if (node is not JsonObject value || value.Count != 4 || new[] { "flags", "server", "bypass", "auto_url" }.Any(key => value[key] is null)) throw new ClientFailure("proxy_settings_unavailable");
     ProxySettings settings = new(value["flags"]!.GetValue<uint>(), value["server"]!.GetValue<string>(),
       value["bypass"]!.GetValue<string>(), value["auto_url"]!.GetValue<string>());
     if (settings.Flags > 15 || new[] { settings.Server, settings.Bypass, settings.AutoUrl }.Any(s => s.Length > 8192 || s.Any(char.IsControl)))

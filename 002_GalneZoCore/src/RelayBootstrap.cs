@@ -57,7 +57,7 @@ public sealed class RelayBootstrap
         }
         // The host must be 1 to 253 characters of ASCII letters, digits, dots or hyphens with no
         // empty label.
-        if (host is null || host.Length is < 1 or > 253 || host.Contains("..") ||
+        if (host is null || host.Length is < 1 or > 253 || host.Contains("..") || host[0] == '.' || host[^1] == '.' ||
             host.Any(c => !char.IsAsciiLetterOrDigit(c) && c != '.' && c != '-'))
             throw new ClientFailure("invalid_configuration");
         return host;
