@@ -16,7 +16,7 @@ public sealed partial class Controller
     private JsonObject view = new()
     {
         ["state"] = "disconnected",
-        ["version"] = "0.1.8"
+        ["version"] = Contracts.Version
     };
     private CancellationTokenSource? connection;
     private Task? connectionTask, recoveryTask;
@@ -61,7 +61,7 @@ public sealed partial class Controller
         {
             var requestToken = Token();
             var savedLanguage = store.Read()["language"]?.GetValue<string>() ?? "en";
-            var response = await api.Request("/mobile/v1/windows/inbox/?build=9&lang=" + savedLanguage, requestToken, null, cancel);
+            var response = await api.Request("/mobile/v1/windows/inbox/?build=" + Updates.Build + "&lang=" + savedLanguage, requestToken, null, cancel);
             var scope = response["scope"]?.GetValue<string>() ?? "";
             // The scope must be exactly 64 ASCII hex digits, or the response is rejected.
             if (scope.Length != 64 || scope.Any(c => !Char.IsAsciiHexDigit(c))) throw new ClientFailure("invalid_response");

@@ -81,7 +81,7 @@ public sealed class ControlApi : IControlApi, IDisposable {
     if (!path.StartsWith("/mobile/v1/", StringComparison.Ordinal) || path.Contains("..") || path.Contains('\\') || path.Contains('#'))
       throw new ClientFailure("invalid_request");
     using HttpRequestMessage request = new(payload is null ? HttpMethod.Get : HttpMethod.Post, Contracts.Origin + path);
-    request.Headers.UserAgent.ParseAdd("GalneZo-Windows/0.1.8");
+    request.Headers.UserAgent.ParseAdd("GalneZo-Windows/" + Contracts.Version);
     request.Headers.Accept.Add(new("application/json"));
     if (token is not null) {
       if (!Contracts.TokenPattern().IsMatch(token)) throw new ClientFailure("authentication_required");
