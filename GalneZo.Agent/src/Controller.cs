@@ -162,8 +162,7 @@ public sealed partial class Controller
                     break;
                 case "refresh":
                     var refreshToken = Token();
-                    var refreshed = await api.Request("/mobile/v1/account/", refreshToken, null, cancel);
-                    var account = refreshed;
+                    var account = await api.Request("/mobile/v1/account/", refreshToken, null, cancel);
                     store.Update(s => s["account"] = account.DeepClone());
                     if (!Contracts.Allowed(account, DateTimeOffset.UtcNow)) await Stop();
                     break;
@@ -306,14 +305,12 @@ public sealed partial class Controller
 
     public async Task Stop()
     {
-        const string CoreError = "core_stop_failed";
-
         connection?.Cancel();
         // Both tasks are awaited so the core has finished before the view is reset; if it still
         // reports started, the view is left as it was.
         if (connectionTask is not null) await connectionTask;
         if (recoveryTask is not null) await recoveryTask;
-        if (core.Started) throw new ClientFailure(CoreError);
+        if (core.Started) throw new ClientFailure("core_stop_failed");
         Present(s =>
         {
             s["state"] = "disconnected";
@@ -344,8 +341,8 @@ public sealed partial class Controller
             // Recovery needs a peer session and a saved lease, and never starts while a connection
             // or another recovery is running.
             if (peerSession < 0 || store.Read()["proxy_lease"] is null
-                || connectionTask is not null and { IsCompleted: false }
-                || recoveryTask is not null and { IsCompleted: false }) return;
+                || connectionTask is { IsCompleted: false }
+                || recoveryTask is { IsCompleted: false }) return;
             if (!force && Environment.TickCount64 < nextRecovery) return;
             // Unforced recovery is throttled to one attempt per 5000 ms of tick time.
             nextRecovery = Environment.TickCount64 + 5000;

@@ -301,7 +301,7 @@ public sealed class TunnelProbe : IDisposable
                     socket.Bind(new IPEndPoint(source, 0));
                     await socket.ConnectAsync(new IPEndPoint(address, context.DnsEndPoint.Port),
                         attemptCancel);
-                    return (Stream)new NetworkStream(socket, true);
+                    return new NetworkStream(socket, true);
                 } catch {
                     socket.Dispose();
                     throw;

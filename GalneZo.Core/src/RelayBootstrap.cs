@@ -79,7 +79,7 @@ public sealed class RelayBootstrap
             throw new ClientFailure("invalid_configuration");
         var dns = safeConfiguration["dns"]!.AsObject();
         // This replaces any existing hosts map with one entry for the relay.
-        dns["hosts"] = new JsonObject { [host] = new JsonArray(addresses.Select(address => (JsonNode)JsonValue.Create(address.ToString())!).ToArray()) };
+        dns["hosts"] = new JsonObject { [host] = new JsonArray(addresses.Select(address => JsonValue.Create(address.ToString())).ToArray()) };
         relay["streamSettings"]!.AsObject()["sockopt"] = new JsonObject {
             ["domainStrategy"] = "ForceIP",
             ["happyEyeballs"] = new JsonObject { ["prioritizeIPv6"] = false, ["interleave"] = 1, ["tryDelayMs"] = 250, ["maxConcurrentTry"] = 2 }
