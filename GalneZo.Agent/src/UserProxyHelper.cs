@@ -406,7 +406,7 @@ public sealed class UserProxySession : IAsyncDisposable {
             }
         }
         catch (Exception) {
-            // Keep the persisted lease intact; a later promotion repairs it.
+            // Keep the persisted lease intact; a later Recover repairs it.
         }
         finally {
             pipe.Dispose();
