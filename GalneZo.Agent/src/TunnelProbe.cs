@@ -327,7 +327,7 @@ public sealed class TunnelProbe : IDisposable
         var nonce = Contracts.RandomSecret();
         var watch = Stopwatch.StartNew();
         using var response = await client.GetAsync(
-            "https://galnezo.example/mobile/v1/probe/?nonce=" + nonce,
+            Contracts.Origin + "/mobile/v1/probe/?nonce=" + nonce,
             HttpCompletionOption.ResponseHeadersRead, cancel);
         response.EnsureSuccessStatusCode();
         using var body = await response.Content.ReadAsStreamAsync(cancel);

@@ -9,7 +9,7 @@ public sealed class ProbeEndpoints
     /// DnsSafeHost gives the host in the form the resolver expects, and ForTunnel compares against
     /// it.
     /// </summary>
-    private static readonly string Host = new Uri("https://galnezo.example").DnsSafeHost;
+    private static readonly string Host = new Uri(Contracts.Origin).DnsSafeHost;
     private readonly Func<string, CancellationToken, Task<IPAddress[]>> resolve;
     private readonly TimeProvider clock;
     private readonly object gate;
